@@ -181,4 +181,12 @@ namespace LicznikMigawki {
         { "Fujifilm|GFX50SII", new Zyw("GFX 50S II", 150000, false) },
         };
     }
+
+    // Wpis tabeli: nazwa modelu, typowa liczba zdjęć i czy to dane producenta (inaczej szacunek).
+    internal class Zyw {
+        public readonly string Model;
+        public readonly int Ile;
+        public readonly bool Producent;
+        public Zyw(string model, int ile, bool producent) { Model = model; Ile = ile; Producent = producent; }
+    }
 }
