@@ -1134,7 +1134,7 @@ class MainForm : Form {
 			System.IO.File.AppendAllText(csv, t.ToString("yyyy-MM-dd HH:mm") + ";" + bez(model) + ";" + bez(serial) + ";" + bez(result) + ";" + bez(remark) + "\r\n", Encoding.UTF8);
 			// The log file name joins a timestamp with the model, spaces replaced by underscores,
 			// or the word "reading" when no model is known.
-			string plik = System.IO.Path.Combine(baza, katalog, t.ToString("yyyyMMdd-HHmmss") + " " + (model != string.Empty ? bez(model).Replace(" ", "_") : L("odczyt", "reading")) + ".txt");
+			string plik = t.ToString("yyyyMMdd-HHmmss") + " " + (model != string.Empty ? bez(model).Replace(" ", "_") : L("odczyt", "reading")) + ".txt";
 			// Characters that Windows rejects in file names are removed from the built name before
 			// the log file is written into the logs folder.
 			foreach (char c in System.IO.Path.GetInvalidFileNameChars()) plik = plik.Replace(c.ToString(), string.Empty);
