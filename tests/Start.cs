@@ -1,0 +1,79 @@
+/*
+ * The start and the window's own jobs (issue 2): validity shown, an expired build refused, brand
+ * tips, the technical-details toggle, and Save of a reading.
+ */
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace LicznikMigawki.Tests {
+    public class Start {
+        [Fact]
+        public void FreshStartShowsVersionAndValidity() {
+            using (MainForm f = Pomoc.Okno()) {
+                DateTime do_ = Ochrona.WaznaDo.Value;
+                Assert.Equal(DateTime.Today.AddDays(30) < new DateTime(2027, 1, 13) ? DateTime.Today.AddDays(30) : new DateTime(2027, 1, 13), do_);
+                string w = Pomoc.Pole<Label>(f, "wersjaLbl").Text;
+                Assert.Contains("version 0.9.5", w);
+                Assert.Contains((do_ - DateTime.Today).TotalDays > 5 ? "valid until " + do_.ToString("dd.MM.yyyy") : "valid for", w);
+                Assert.Contains("WHAT NOW?", Pomoc.Pole<Label>(f, "terazTyt").Text);
+            }
+        }
+
+        [Fact]
+        public void FirstStartOver30DaysBackIsRefused() {
+            Pomoc.Nowy();
+            Assert.True(Ochrona.Sprawdz());
+            // The state file is written by Ochrona's own Zapisz, with the first start 31 days back.
+            typeof(Ochrona).GetField("pierwsze", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.Now.AddDays(-31));
+            Pomoc.Wywolaj(typeof(Ochrona), "Zapisz");
+            Assert.False(Ochrona.Sprawdz());
+            Assert.Contains(Pomoc.Dialogi, d => d.StartsWith("This version has expired") && d.Contains("30 days from its first launch"));
+        }
+
+        [Theory]
+        [InlineData(0, "Turn off Wi-Fi in the camera menu.")]
+        [InlineData(1, "USB Tether Shooting Auto")]
+        [InlineData(2, "Close Leica FOTOS and Lightroom.")]
+        public void BrandButtonsPutTheirTipsInStep1(int marka, string rada) {
+            using (MainForm f = Pomoc.Okno()) {
+                Pomoc.Pole<System.Collections.Generic.List<Przycisk>>(f, "marki")[marka].PerformClick();
+                var punkty = Pomoc.Pole<System.Collections.Generic.List<Control>>(f, "punkty");
+                Assert.Contains(punkty, c => c.Text.Contains(rada));
+                Assert.Equal(marka, Pomoc.Pole<int>(f, "marka"));
+            }
+        }
+
+        [Fact]
+        public void TechnicalDetailsShowsAndHidesTheLog() {
+            using (MainForm f = Pomoc.Okno()) {
+                LinkLabel l = Pomoc.Pole<LinkLabel>(f, "szczegoly");
+                TextBox log = Pomoc.Pole<TextBox>(f, "logBox");
+                MethodInfo klik = typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance);
+                klik.Invoke(l, new object[] { new LinkLabelLinkClickedEventArgs(l.Links[0]) });
+                Assert.True(log.Visible);
+                Assert.StartsWith("▾", l.Text);
+                klik.Invoke(l, new object[] { new LinkLabelLinkClickedEventArgs(l.Links[0]) });
+                Assert.False(log.Visible);
+            }
+        }
+
+        [Fact]
+        public void SaveWritesOneRowUnderOneHeaderAndALog() {
+            using (MainForm f = Pomoc.Okno()) {
+                Pomoc.Czytaj(f);
+                Pomoc.Wywolaj(f, "Run");
+                string[] csv = Pomoc.Csv();
+                Assert.Equal("date;camera;serial number;shutter count;notes", csv[0].TrimStart('\uFEFF'));
+                Assert.Equal(3, csv.Length);
+                Assert.Equal(1, csv.Count(r => r.StartsWith("date;") || r.StartsWith("\uFEFFdate;")));
+                Assert.EndsWith(";;;;", csv[1]);
+                Assert.NotEmpty(Directory.GetFiles(Path.Combine(Pomoc.Wyniki, "logs")));
+                Assert.Contains("NO CAMERA FOUND", Pomoc.Pole<Label>(f, "terazTyt").Text);
+            }
+        }
+    }
+}
