@@ -1,0 +1,14 @@
+#!/bin/bash
+# Runs the program as a user would, with the stand-ins in place of Windows and the camera:
+#   KAMERA=r6 bash stubs/start.sh [--auto]     (names in stubs/kamery.txt; none or KAMERA=brak: no camera)
+# Builds the stand-ins (the driver installer into driver/ beside the program), plugs the camera
+# in afresh (its saved state removed), and keeps Xvfb up for the copy that "Read another camera" starts.
+cd "$(dirname "$0")/.." || exit 1
+[ -z "$DISPLAY" ] && exec xvfb-run -a bash "$0" "$@"
+s=$PWD/stubs
+sh "$s/build.sh" || exit 1
+mkdir -p bin/Debug/net48/driver && cp "$s/out/wdi-simple.exe" bin/Debug/net48/driver/   # the driver installer
+rm -f "${KAMERA_STAN:-/tmp/belteto-kamera-$KAMERA.stan}"
+export LD_LIBRARY_PATH=$s/out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH} LICZNIK_START=$$
+LD_PRELOAD=$s/out/libkernel32.so mono bin/Debug/net48/LicznikMigawki.exe "$@"
+while env -u LICZNIK_START grep -qsxz "LICZNIK_START=$$" /proc/[0-9]*/environ; do sleep 1; done
