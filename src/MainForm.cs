@@ -625,6 +625,7 @@ class MainForm : Form {
 			if (cam == null) {
 				// Any Canon USB device without a usable driver gets the driver hint; no Canon
 				// device at all gets the generic "no camera" message.
+				if (usb.Count > 0) model = "Canon";
 				if (usb.Count > 0)
 					Note(L("Widzę urządzenie Canon, ale Windows nie ma do niego sterownika. Zobacz CZYTAJ.txt (Zadig).", "I can see a Canon device, but Windows has no driver for it. See README.txt (Zadig)."), Color.Firebrick);
 				else
@@ -690,6 +691,7 @@ class MainForm : Form {
 	/// </summary>
 	void ReadDcp(UsbDev d, CanonDcp.Model m) {
 		if (m == null) {
+			model = "Canon";
 			Note(L("Aparat jest w trybie serwisowym, ale nie wiem, który to model. Wyłącz i włącz aparat, potem kliknij jeszcze raz.", "The camera is in service mode, but I don't know which model it is. Turn the camera off and on, then click again."), Color.Firebrick);
 			return;
 		}
