@@ -9,6 +9,9 @@ s=$PWD/stubs
 sh "$s/build.sh" || exit 1
 mkdir -p bin/Debug/net48/driver && cp "$s/out/wdi-simple.exe" bin/Debug/net48/driver/   # the driver installer
 rm -f "${KAMERA_STAN:-/tmp/belteto-kamera-$KAMERA.stan}"
+if [ -z "$BELTETO_SERWER" ]; then   # the Belteto server's stand-in on 127.0.0.1, unless one is named
+    exec 3< <(python3 "$s/serwer.py" 0); srv=$!; read -r BELTETO_SERWER <&3; export BELTETO_SERWER; trap 'kill $srv' EXIT
+fi
 export LD_LIBRARY_PATH=$s/out${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH} LICZNIK_START=$$
 LD_PRELOAD=$s/out/libkernel32.so mono bin/Debug/net48/LicznikMigawki.exe "$@"
 while env -u LICZNIK_START grep -qsxz "LICZNIK_START=$$" /proc/[0-9]*/environ; do sleep 1; done
