@@ -70,6 +70,16 @@ namespace LicznikMigawki.Tests {
             Application.DoEvents();
         }
 
+        /// <summary>A window with that camera plugged in after one reading; questions get odpowiedz.</summary>
+        public static MainForm Odczyt(string kamera, DialogResult odpowiedz = DialogResult.No) {
+            MainForm f = Okno(kamera);
+            Odpowiedz = odpowiedz;
+            Czytaj(f);
+            return f;
+        }
+
+        public static string Log(MainForm f) { return Pole<System.Text.StringBuilder>(f, "logText").ToString(); }
+
         public static T Pole<T>(object o, string nazwa) {
             Type t = o as Type ?? o.GetType();
             return (T)t.GetField(nazwa, Wszystko).GetValue(o is Type ? null : o);

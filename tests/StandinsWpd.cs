@@ -16,13 +16,6 @@ using Xunit;
 namespace LicznikMigawki.Tests {
     public class StandinsWpd {
         static string Tekst(MainForm f, string pole) { return Pomoc.Pole<Control>(f, pole).Text; }
-        static string Log(MainForm f) { return Pomoc.Pole<StringBuilder>(f, "logText").ToString(); }
-
-        static MainForm Odczyt(string kamera) {
-            MainForm f = Pomoc.Okno(kamera);
-            Pomoc.Czytaj(f);
-            return f;
-        }
 
         // The serial comes from 0xD1AF (r6, r5, r), CSC 6 (80d), CAMINFODATA (5d4) or the device info (6d, below).
         [Theory]
@@ -33,14 +26,14 @@ namespace LicznikMigawki.Tests {
         [InlineData("5d4", "096302", "Canon EOS 5D Mark IV;012021002345;96302;GetTotalShootCount", "(service routine GetTotalShootCount).", "<Serial>012021002345</Serial>", "of approx. 150 000")]
         [InlineData("m11", "008351", "Leica M11;5432101;8351;firmware 2.1.0", "(Leica statistics).", "\"ShutterCount\":8351", null)]
         public void ReadingEndsInCountSerialRowAndLog(string kamera, string cyfry, string wiersz, string uwaga, string log, string zuzycie) {
-            using (MainForm f = Odczyt(kamera)) {
+            using (MainForm f = Pomoc.Odczyt(kamera)) {
                 string[] w = wiersz.Split(';');
                 Assert.Equal(cyfry, Tekst(f, "digits"));
                 Assert.Equal("Camera: " + w[0] + "\nSerial number: " + w[1], Tekst(f, "facts"));
                 Assert.Contains("DONE", Tekst(f, "terazTyt"));
                 Assert.Contains(uwaga, Tekst(f, "note"));
                 Assert.EndsWith(";" + wiersz, Pomoc.Csv()[1]);
-                Assert.Contains(log, Log(f));
+                Assert.Contains(log, Pomoc.Log(f));
                 Assert.Equal(zuzycie != null, Pomoc.Pole<Control>(f, "pasek").Visible);
                 if (zuzycie != null) Assert.Contains(zuzycie, Tekst(f, "zuzycie"));
             }
@@ -48,17 +41,17 @@ namespace LicznikMigawki.Tests {
 
         [Fact]
         public void CanonThatDropsTheConnectionGetsTheHelpAfterSaving() {
-            using (MainForm f = Odczyt("6d")) {
+            using (MainForm f = Pomoc.Odczyt("6d")) {
                 Assert.EndsWith(";Canon EOS 6D;2931004567;;camera dropped the connection", Pomoc.Csv()[1]);
                 Assert.Contains("The camera dropped the connection when asked for the count.", Tekst(f, "note"));
-                Assert.Contains("RequestDevicePropValue(0xD1AC): Polecenie WPD 12: błąd 0x8007001F", Log(f));
+                Assert.Contains("RequestDevicePropValue(0xD1AC): Polecenie WPD 12: błąd 0x8007001F", Pomoc.Log(f));
                 Assert.StartsWith("Camera connection lost", Pomoc.Dialogi.Single());
             }
         }
 
         [Fact]
         public void FujifilmReadsD154ThenExplainsTheElectronicShutter() {
-            using (MainForm f = Odczyt("xt3")) {
+            using (MainForm f = Pomoc.Odczyt("xt3")) {
                 Assert.Equal("012840", Tekst(f, "digits"));
                 Assert.EndsWith(";Fujifilm X-T3;93A12345;12840;mechanical shutter, firmware 4.01", Pomoc.Csv()[1]);
                 Assert.Contains("Mechanical shutter count read from the camera.", Tekst(f, "note"));
@@ -71,10 +64,10 @@ namespace LicznikMigawki.Tests {
 
         [Fact]
         public void LeicaOtherThanM11GetsItsMessage() {
-            using (MainForm f = Odczyt("sl")) {
+            using (MainForm f = Pomoc.Odczyt("sl")) {
                 Assert.EndsWith(";Leica SL (Typ 601);4876543;;unsupported Leica", Pomoc.Csv()[1]);
                 Assert.Contains("For now I can only read the Leica M11", Tekst(f, "note"));
-                Assert.DoesNotContain("LEOpenLESession", Log(f));
+                Assert.DoesNotContain("LEOpenLESession", Pomoc.Log(f));
             }
         }
 
@@ -82,17 +75,17 @@ namespace LicznikMigawki.Tests {
         [InlineData("7d", "I can see a Canon device, but Windows has no driver for it.", ";Canon;;;", "SOMETHING WENT WRONG")]
         [InlineData("brak", "No camera found. Check that the camera is on and connected", ";;;;", "NO CAMERA FOUND")]
         public void WithoutDriverOrCameraTheStatusSaysWhich(string kamera, string uwaga, string wiersz, string tytul) {
-            using (MainForm f = Odczyt(kamera)) {
+            using (MainForm f = Pomoc.Odczyt(kamera)) {
                 Assert.Contains(uwaga, Tekst(f, "note"));
                 Assert.Contains(tytul, Tekst(f, "terazTyt"));
                 Assert.EndsWith(wiersz, Pomoc.Csv()[1]);
-                Assert.DoesNotContain("Urządzenie:", Log(f));
+                Assert.DoesNotContain("Urządzenie:", Pomoc.Log(f));
             }
         }
 
         [Fact]
         public void ReadAnotherCameraStartsACopyWithAutoThatReadsAtOnce() {
-            using (MainForm f = Odczyt("r6"))
+            using (MainForm f = Pomoc.Odczyt("r6"))
                 Assert.Equal("Read another camera", Pomoc.Pole<Button>(f, "go").Text);
             // The copy the click starts (the program with --auto), with the same camera plugged in.
             string exe = typeof(MainForm).Assembly.Location, csv = Path.Combine(Path.GetDirectoryName(exe), "results", "results.csv");

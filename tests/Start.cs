@@ -23,15 +23,20 @@ namespace LicznikMigawki.Tests {
             }
         }
 
-        [Fact]
-        public void FirstStartOver30DaysBackIsRefused() {
+        // The state file is written by Ochrona's own Zapisz; the latest time seen only moves forward,
+        // so a clock set back (the last case) does not bring back used days.
+        [Theory]
+        [InlineData(-31, 0, false)]
+        [InlineData(-29, 0, true)]
+        [InlineData(0, 61, false)]
+        public void ValidityCountsFromTheFirstStartAndTheLatestTimeSeen(int pierwszy, int ostatni, bool dziala) {
             Pomoc.Nowy();
             Assert.True(Ochrona.Sprawdz());
-            // The state file is written by Ochrona's own Zapisz, with the first start 31 days back.
-            typeof(Ochrona).GetField("pierwsze", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.Now.AddDays(-31));
+            typeof(Ochrona).GetField("pierwsze", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.Now.AddDays(pierwszy));
+            typeof(Ochrona).GetField("ostatnie", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.Now.AddDays(ostatni));
             Pomoc.Wywolaj(typeof(Ochrona), "Zapisz");
-            Assert.False(Ochrona.Sprawdz());
-            Assert.Contains(Pomoc.Dialogi, d => d.StartsWith("This version has expired") && d.Contains("30 days from its first launch"));
+            Assert.Equal(dziala, Ochrona.Sprawdz());
+            Assert.Equal(dziala ? 0 : 1, Pomoc.Dialogi.Count(d => d.StartsWith("This version has expired") && d.Contains("30 days from its first launch")));
         }
 
         [Theory]
@@ -58,6 +63,22 @@ namespace LicznikMigawki.Tests {
                 Assert.StartsWith("▾", l.Text);
                 klik.Invoke(l, new object[] { new LinkLabelLinkClickedEventArgs(l.Links[0]) });
                 Assert.False(log.Visible);
+            }
+        }
+
+        [Theory]
+        [InlineData("Canon EOS R6 Mark II", "<=1000", "Shutter wear: low · <1% of approx. 400 000 (manufacturer data)")]
+        [InlineData("FUJIFILM X-T30 II", "60000", "Shutter wear: medium · 60% of approx. 100 000 (estimate)")]
+        [InlineData("Canon EOS R8", "100001", "Shutter wear: above typical life · 100% of approx. 100 000 (estimate)")]
+        [InlineData("Canon EOS R6", "0", "Shutter wear: low · 0% of approx. 300 000 (manufacturer data)")]
+        [InlineData("EOS R5", "1000", null)]
+        public void WearIsShownAgainstTheRatedLifeOfAModelNamedWithItsBrand(string model, string wynik, string zuzycie) {
+            using (MainForm f = Pomoc.Okno()) {
+                typeof(MainForm).GetField("model", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, model);
+                typeof(MainForm).GetField("result", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, wynik);
+                Pomoc.Wywolaj(f, "PoOdczycie");
+                Assert.Equal(zuzycie != null, Pomoc.Pole<PasekZuzycia>(f, "pasek").Visible);
+                if (zuzycie != null) Assert.Equal(zuzycie, Pomoc.Pole<Label>(f, "zuzycie").Text);
             }
         }
 

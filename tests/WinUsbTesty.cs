@@ -26,13 +26,6 @@ namespace LicznikMigawki.Tests {
         }
         public void Dispose() { Directory.Delete(Sterownik, true); }
 
-        static MainForm Czytaj(string kamera, DialogResult odpowiedz = DialogResult.No) {
-            MainForm f = Pomoc.Okno(kamera);
-            Pomoc.Odpowiedz = odpowiedz;
-            Pomoc.Czytaj(f);
-            return f;
-        }
-        static string Log(MainForm f) { return Pomoc.Pole<StringBuilder>(f, "logText").ToString(); }
         static string Karta(MainForm f) { return Pomoc.Pole<Label>(f, "terazTyt").Text + "\n" + Pomoc.Pole<Label>(f, "note").Text; }
         // The one row of results.csv without its date and time.
         static string Wiersz() { string[] c = Pomoc.Csv(); Assert.Equal(2, c.Length); return c[1].Substring("yyyy-MM-dd HH:mm;".Length); }
@@ -46,9 +39,9 @@ namespace LicznikMigawki.Tests {
         [InlineData("fuji-mech", "elektroniczna @104 brak", "Fujifilm X-Pro2;52B11111;30412;service mode: mechanical 30412, electronic not recorded", "does not record electronic shutter shots")]
         [InlineData("5d2", "Brak aparatu w Windows, łączę się przez WinUSB", "Canon EOS 5D Mark II;1920304050;143877;", "property 0xD1AC")]
         public void ReadsOverWinUsbAndInServiceMode(string kamera, string wLogu, string wiersz, string karta) {
-            using (MainForm f = Czytaj(kamera)) {
+            using (MainForm f = Pomoc.Odczyt(kamera)) {
                 Assert.Equal(wiersz, Wiersz());
-                Assert.Contains(wLogu, Log(f));
+                Assert.Contains(wLogu, Pomoc.Log(f));
                 Assert.StartsWith("DONE\n", Karta(f));
                 Assert.Contains(karta, Karta(f));
                 Assert.Empty(Pomoc.Dialogi);
@@ -57,7 +50,7 @@ namespace LicznikMigawki.Tests {
 
         [Fact]
         public void ServiceModeWithNothingRememberedSaysItDoesNotKnowTheModel() {
-            using (MainForm f = Czytaj("serwis-3086")) {
+            using (MainForm f = Pomoc.Odczyt("serwis-3086")) {
                 Assert.StartsWith("SOMETHING WENT WRONG\n", Karta(f));
                 Assert.Contains("in service mode, but I don't know which model", Karta(f));
                 Assert.Equal("Canon;;;", Wiersz());
@@ -84,10 +77,10 @@ namespace LicznikMigawki.Tests {
         [InlineData(DialogResult.Yes, "Fujifilm X-T3;93A12345;12840;service mode: mechanical 12840, electronic 2210, total 15050", "wdi-simple: kod 0")]
         [InlineData(DialogResult.No, "Fujifilm in service mode;;;no WinUSB driver", "Run Zadig")]
         public void ServiceDeviceWithoutWinUsbAsksToInstallTheDriver(DialogResult odpowiedz, string wiersz, string dalej) {
-            using (MainForm f = Czytaj("fuji-serwis", odpowiedz)) {
+            using (MainForm f = Pomoc.Odczyt("fuji-serwis", odpowiedz)) {
                 Assert.StartsWith("Install the driver?", Pomoc.Dialogi.Single());
                 Assert.Equal(wiersz, Wiersz());
-                Assert.Contains(dalej, Log(f) + Karta(f));
+                Assert.Contains(dalej, Pomoc.Log(f) + Karta(f));
             }
         }
 
