@@ -6,7 +6,7 @@
 # printed first. Env: BELTETO_PORT (default 8765), BELTETO_ZGLOSZENIA (default /tmp/belteto-zgloszenia.txt).
 import os, sys
 from datetime import datetime
-from http.server import BaseHTTPRequestHandler, HTTPServer
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs
 
 port = int(sys.argv[1] if len(sys.argv) > 1 else os.environ.get('BELTETO_PORT', 8765))
@@ -41,6 +41,6 @@ class Obsluga(BaseHTTPRequestHandler):
         self.odpowiedz(200, 'ok')
 
 
-serwer = HTTPServer(('127.0.0.1', port), Obsluga)
+serwer = ThreadingHTTPServer(('127.0.0.1', port), Obsluga)
 print('http://127.0.0.1:%d/' % serwer.server_port, flush=True)
 serwer.serve_forever()

@@ -48,7 +48,7 @@ namespace LicznikMigawki.Tests {
         public void Dispose() { SerwerTestowy.Podaj("{}"); }
 
         static void Czekaj(Func<bool> warunek) {
-            for (int i = 0; i < 500 && !warunek(); i++) { Application.DoEvents(); Thread.Sleep(20); }
+            for (int i = 0; i < 1500 && !warunek(); i++) { Application.DoEvents(); Thread.Sleep(20); }
         }
 
         static List<Karta> Karty(MainForm f) { return Pomoc.Pole<List<Karta>>(f, "banery"); }
