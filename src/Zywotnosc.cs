@@ -182,11 +182,10 @@ namespace LicznikMigawki {
         };
     }
 
-    // Wpis tabeli: nazwa modelu, typowa liczba zdjęć i czy to dane producenta (inaczej szacunek).
+    // Wpis tabeli: typowa liczba zdjęć modelu i czy to dane producenta (inaczej szacunek).
     internal class Zyw {
-        public readonly string Model;
         public readonly int Ile;
         public readonly bool Producent;
-        public Zyw(string model, int ile, bool producent) { Model = model; Ile = ile; Producent = producent; }
+        public Zyw(string model, int ile, bool producent) { Ile = ile; Producent = producent; }
     }
 }
