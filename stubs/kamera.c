@@ -19,8 +19,6 @@ static const uint16_t opc[] = { 0x1001, 0x1002, 0x1003, 0x901F, 0x9050, 0x9051, 
     0x9114, 0x9115, 0x9116, 0x9127, 0x91FE }, opf[] = { 0x1001, 0x1002, 0x1003, 0x1015 },
     opl[] = { 0x1001, 0x1002, 0x1003, 0x9005, 0x9006, 0x904D };
 
-static void le(uint8_t *d, uint32_t v, int k) { while (k--) { *d++ = v; v >>= 8; } }
-static uint32_t rd(const uint8_t *d) { return d[0] | d[1] << 8 | d[2] << 16 | (uint32_t)d[3] << 24; }
 static int jest(const char *rodzaj) { return !strcmp(kam.rodzaj, rodzaj); }
 
 uint16_t *kam_w(const char *s) {

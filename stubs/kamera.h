@@ -36,3 +36,6 @@ uint16_t kam_ptp(uint16_t op, const uint32_t *p, int np, const uint8_t *out, uin
 int kam_uchwyt(void *h);                      /* h is CreateFileW's open handle of the camera's WinUSB path */
 uint16_t *kam_w(const char *s);               /* malloc'ed UTF-16 copy of an ASCII string */
 void kam_a(char *d, int n, const uint16_t *s); /* ASCII copy of a UTF-16 string into d[n] */
+/* little-endian: writes the k low bytes of v at d; reads a u32 at d */
+static inline void le(uint8_t *d, uint32_t v, int k) { while (k--) { *d++ = v; v >>= 8; } }
+static inline uint32_t rd(const uint8_t *d) { return d[0] | d[1] << 8 | d[2] << 16 | (uint32_t)d[3] << 24; }

@@ -15,8 +15,6 @@ static int ng, ig, np, czeka;                     /* czeka: a command waits for 
 static uint16_t op;
 
 static int ok(void *h) { if (h == WUSB && kam_uchwyt(dev) && kam_jest()) return 1; errno = 6; return 0; }
-static void le(uint8_t *d, uint32_t v, int k) { while (k--) { *d++ = v; v >>= 8; } }
-static uint32_t rd(const uint8_t *d) { return d[0] | d[1] << 8 | d[2] << 16 | (uint32_t)d[3] << 24; }
 static void tekst(uint8_t *d, const char *s, int k) { int n = strlen(s); memcpy(d, s, n < k ? n : k); }   /* zero-padded field */
 static int serwis(void) { return kam.pid == 0x3086 || kam.pid == 0x3083 || kam.pid == 0xFF80; }
 
