@@ -8,6 +8,8 @@ using System.Windows.Forms;
 namespace LicznikMigawki {
 
 class OknoInfo : Form {
+	static string L(string pl, string en) { return en; }
+
 	public OknoInfo(string tytul, string tekst, string przycisk, string link) {
 		Text = tytul; Font = Fonty.Tekst(10.5f); BackColor = Pal.Tlo; ForeColor = Pal.Tekst; ShowIcon = false;
 		FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = MinimizeBox = false; StartPosition = FormStartPosition.CenterScreen;
@@ -17,7 +19,7 @@ class OknoInfo : Form {
 		Przycisk otworz = new Przycisk(true) { Text = przycisk };
 		otworz.Width = otworz.Szerokosc(); otworz.Location = new Point(24, d.Bottom + 20);
 		otworz.Click += (s, e) => { try { Process.Start(link); } catch {} };
-		Przycisk zamknij = new Przycisk(false) { Text = "Close", Height = otworz.Height, DialogResult = DialogResult.Cancel };
+		Przycisk zamknij = new Przycisk(false) { Text = L("Zamknij", "Close"), Height = otworz.Height, DialogResult = DialogResult.Cancel };
 		zamknij.Width = zamknij.Szerokosc(); zamknij.Location = new Point(otworz.Right + 10, otworz.Top);
 		Controls.AddRange(new Control[] { t, d, otworz, zamknij });
 		CancelButton = zamknij; ClientSize = new Size(488, otworz.Bottom + 20);
