@@ -1,12 +1,14 @@
 #!/bin/bash
 # Runs the program as a user would, with the stand-ins in place of Windows and the camera:
 #   KAMERA=r6 bash stubs/start.sh [--auto]     (names in stubs/kamery.txt; none or KAMERA=brak: no camera)
-# Builds the stand-ins (the driver installer into driver/ beside the program), plugs the camera
-# in afresh (its saved state removed), and keeps Xvfb up for the copy that "Read another camera" starts.
+# Builds the program and the stand-ins (the driver installer into driver/ beside the program), plugs
+# the camera in afresh (its saved state removed), and keeps Xvfb up for the copy that "Read another
+# camera" starts.
 cd "$(dirname "$0")/.." || exit 1
 [ -z "$DISPLAY" ] && exec xvfb-run -a bash "$0" "$@"
 s=$PWD/stubs
 sh "$s/build.sh" || exit 1
+b=$(dotnet build -nologo -v q LicznikMigawki.csproj 2>&1) || { echo "$b"; exit 1; }
 mkdir -p bin/Debug/net48/driver && cp "$s/out/wdi-simple.exe" bin/Debug/net48/driver/   # the driver installer
 rm -f "${KAMERA_STAN:-/tmp/belteto-kamera-$KAMERA.stan}"
 if [ -z "$BELTETO_SERWER" ]; then   # the Belteto server's stand-in on 127.0.0.1, unless one is named
