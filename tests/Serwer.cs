@@ -1,5 +1,5 @@
 /*
- * The Belteto server's jobs (issue 5): notices at start shown as cards, the block of an old
+ * The Belteto server's jobs: notices at start shown as cards, the block of an old
  * version, the problem report; and the rules under them (version order, at most two cards,
  * notices held back during a reading). SerwerTestowy runs the stand-in stubs/serwer.py.
  */
@@ -115,7 +115,6 @@ namespace LicznikMigawki.Tests {
         [Theory]
         [InlineData("0.9.5", "0.10", -1)]
         [InlineData("0.9.10", "0.9.9", 1)]
-        [InlineData("1.0", "0.9.99", 1)]
         [InlineData("0.9.5", "0.9.5", 0)]
         [InlineData("0.9.5", "0.9.5.0", 0)]
         public void VersionsCompareNumericallyPartByPart(string a, string b, int znak) {

@@ -1,5 +1,5 @@
 /*
- * Readings through the Windows camera driver (issue 3) with the stand-ins of stubs/ loaded as
+ * Readings through the Windows camera driver with the stand-ins of stubs/ loaded as
  * stubs/start.sh loads them: each camera of stubs/kamery.txt read by a click on "Read shutter
  * count", and the rules these readings rest on (device info, event records).
  */
@@ -71,14 +71,12 @@ namespace LicznikMigawki.Tests {
             }
         }
 
-        [Theory]
-        [InlineData("7d", "I can see a Canon device, but Windows has no driver for it.", ";Canon;;;", "SOMETHING WENT WRONG")]
-        [InlineData("brak", "No camera found. Check that the camera is on and connected", ";;;;", "NO CAMERA FOUND")]
-        public void WithoutDriverOrCameraTheStatusSaysWhich(string kamera, string uwaga, string wiersz, string tytul) {
-            using (MainForm f = Pomoc.Odczyt(kamera)) {
-                Assert.Contains(uwaga, Tekst(f, "note"));
-                Assert.Contains(tytul, Tekst(f, "terazTyt"));
-                Assert.EndsWith(wiersz, Pomoc.Csv()[1]);
+        [Fact]
+        public void CanonWithoutADriverGetsTheDriverHint() {
+            using (MainForm f = Pomoc.Odczyt("7d")) {
+                Assert.Contains("I can see a Canon device, but Windows has no driver for it. See README.txt (Zadig).", Tekst(f, "note"));
+                Assert.Contains("SOMETHING WENT WRONG", Tekst(f, "terazTyt"));
+                Assert.EndsWith(";Canon;;;", Pomoc.Csv()[1]);
                 Assert.DoesNotContain("Urządzenie:", Pomoc.Log(f));
             }
         }

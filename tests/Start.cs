@@ -1,5 +1,5 @@
 /*
- * The start and the window's own jobs (issue 2): validity shown, an expired build refused, brand
+ * The start and the window's own jobs: validity shown, an expired build refused, brand
  * tips, the technical-details toggle, and Save of a reading.
  */
 using System;
@@ -92,7 +92,9 @@ namespace LicznikMigawki.Tests {
                 Assert.Equal(3, csv.Length);
                 Assert.Equal(1, csv.Count(r => r.StartsWith("date;") || r.StartsWith("\uFEFFdate;")));
                 Assert.EndsWith(";;;;", csv[1]);
-                Assert.NotEmpty(Directory.GetFiles(Path.Combine(Pomoc.Wyniki, "logs")));
+                string[] logi = Directory.GetFiles(Path.Combine(Pomoc.Wyniki, "logs"));
+                Assert.NotEmpty(logi);
+                Assert.All(logi, l => Assert.Matches(@"^\d{8}-\d{6} reading\.txt$", Path.GetFileName(l)));
                 Assert.Contains("NO CAMERA FOUND", Pomoc.Pole<Label>(f, "terazTyt").Text);
             }
         }

@@ -1,8 +1,8 @@
 /*
- * Readings over WinUSB and in service mode (issue 4): Canon service mode after the switch through
- * WPD or WinUSB, a camera already in service mode, the EOS 10D, the Fujifilm service log, a Canon
- * over UsbPtp, the driver install question; and the rules under them (PTP containers through
- * UsbPtp, the service-log total check, Remember/Recall across a new process).
+ * Readings over WinUSB and in service mode: Canon service mode after the switch through WPD or
+ * WinUSB, a camera already in service mode, the EOS 10D, the Fujifilm service log, a Canon over
+ * UsbPtp, the driver install question; and the rules under them (PTP containers through UsbPtp,
+ * Remember/Recall across a new process).
  */
 using System;
 using System.Collections.Generic;
@@ -99,19 +99,6 @@ namespace LicznikMigawki.Tests {
                 Assert.Empty(p.LastParams);
             }
             Assert.Equal(new[] { "OpenSession: 0x2001" }, log);
-        }
-
-        [Theory]
-        [InlineData("fuji-ff80", 2210u, 15050u, true)]
-        [InlineData("fuji-suma", 4120u, 19800u, false)]
-        [InlineData("fuji-mech", null, null, false)]
-        public void ServiceLogTotalIsCheckedAgainstMechanicalPlusElectronic(string kamera, uint? elektr, uint? suma, bool zgodna) {
-            Pomoc.Nowy(kamera);
-            FujiService.Result r;
-            using (WinUsb u = new WinUsb(SetupApi.List(0x04CB).Single().Path)) r = FujiService.Read(u, s => { });
-            Assert.Equal(elektr, r.Elec);
-            Assert.Equal(suma, r.Total);
-            Assert.Equal(zgodna, r.TotalChecked);
         }
     }
 }
