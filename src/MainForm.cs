@@ -625,10 +625,10 @@ class MainForm : Form {
 			if (cam == null) {
 				// Any Canon USB device without a usable driver gets the driver hint; no Canon
 				// device at all gets the generic "no camera" message.
-				if (usb.Count > 0) model = "Canon";
-				if (usb.Count > 0)
+				if (usb.Count > 0) {
+					model = "Canon";
 					Note(L("Widzę urządzenie Canon, ale Windows nie ma do niego sterownika. Zobacz CZYTAJ.txt (Zadig).", "I can see a Canon device, but Windows has no driver for it. See README.txt (Zadig)."), Color.Firebrick);
-				else
+				} else
 					Note(L("Nie widzę aparatu. Sprawdź, czy aparat jest włączony i podłączony, i czy widać go w Eksploratorze plików.", "No camera found. Check that the camera is on and connected, and that it shows up in File Explorer."), Color.Firebrick);
 				return;
 			}
