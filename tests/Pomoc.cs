@@ -85,6 +85,11 @@ namespace LicznikMigawki.Tests {
             return (T)t.GetField(nazwa, Wszystko).GetValue(o is Type ? null : o);
         }
 
+        public static void Ustaw(object o, string nazwa, object wartosc) {
+            Type t = o as Type ?? o.GetType();
+            t.GetField(nazwa, Wszystko).SetValue(o is Type ? null : o, wartosc);
+        }
+
         public static object Wywolaj(object o, string nazwa, params object[] a) {
             Type t = o as Type ?? o.GetType();
             return t.GetMethod(nazwa, Wszystko).Invoke(o is Type ? null : o, a);

@@ -5,7 +5,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -32,8 +31,8 @@ namespace LicznikMigawki.Tests {
         public void ValidityCountsFromTheFirstStartAndTheLatestTimeSeen(int pierwszy, int ostatni, bool dziala) {
             Pomoc.Nowy();
             Assert.True(Ochrona.Sprawdz());
-            typeof(Ochrona).GetField("pierwsze", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.Now.AddDays(pierwszy));
-            typeof(Ochrona).GetField("ostatnie", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.Now.AddDays(ostatni));
+            Pomoc.Ustaw(typeof(Ochrona), "pierwsze", DateTime.Now.AddDays(pierwszy));
+            Pomoc.Ustaw(typeof(Ochrona), "ostatnie", DateTime.Now.AddDays(ostatni));
             Pomoc.Wywolaj(typeof(Ochrona), "Zapisz");
             Assert.Equal(dziala, Ochrona.Sprawdz());
             Assert.Equal(dziala ? 0 : 1, Pomoc.Dialogi.Count(d => d.StartsWith("This version has expired") && d.Contains("30 days from its first launch")));
@@ -57,11 +56,10 @@ namespace LicznikMigawki.Tests {
             using (MainForm f = Pomoc.Okno()) {
                 LinkLabel l = Pomoc.Pole<LinkLabel>(f, "szczegoly");
                 TextBox log = Pomoc.Pole<TextBox>(f, "logBox");
-                MethodInfo klik = typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance);
-                klik.Invoke(l, new object[] { new LinkLabelLinkClickedEventArgs(l.Links[0]) });
+                Pomoc.Wywolaj(l, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(l.Links[0]));
                 Assert.True(log.Visible);
                 Assert.StartsWith("▾", l.Text);
-                klik.Invoke(l, new object[] { new LinkLabelLinkClickedEventArgs(l.Links[0]) });
+                Pomoc.Wywolaj(l, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(l.Links[0]));
                 Assert.False(log.Visible);
             }
         }
@@ -74,8 +72,8 @@ namespace LicznikMigawki.Tests {
         [InlineData("EOS R5", "1000", null)]
         public void WearIsShownAgainstTheRatedLifeOfAModelNamedWithItsBrand(string model, string wynik, string zuzycie) {
             using (MainForm f = Pomoc.Okno()) {
-                typeof(MainForm).GetField("model", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, model);
-                typeof(MainForm).GetField("result", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(f, wynik);
+                Pomoc.Ustaw(f, "model", model);
+                Pomoc.Ustaw(f, "result", wynik);
                 Pomoc.Wywolaj(f, "PoOdczycie");
                 Assert.Equal(zuzycie != null, Pomoc.Pole<PasekZuzycia>(f, "pasek").Visible);
                 if (zuzycie != null) Assert.Equal(zuzycie, Pomoc.Pole<Label>(f, "zuzycie").Text);
