@@ -367,9 +367,10 @@ namespace LicznikMigawki
             {
                 byte[] e;
                 uint r;
-                // The static state is reset only after the Read returns. If it throws, values from
-                // the previous run remain.
-                try { r = w.Read(OC_GetDeviceInfo, out e); log("GetDeviceInfo: " + H(r) + ", " + (e == null ? 0 : e.Length) + " B"); DeviceSerial = string.Empty; DeviceModel = string.Empty; Lost = false; TotalShoot = null; ProcSerial = string.Empty; MonValues = null; MonCount = null; MonAddr = 0x1015;
+                // The static state is reset before the Read, so no values from the previous run
+                // remain when it throws.
+                DeviceSerial = string.Empty; DeviceModel = string.Empty; Lost = false; TotalShoot = null; ProcSerial = string.Empty; MonValues = null; MonCount = null; MonAddr = 0x1015;
+                try { r = w.Read(OC_GetDeviceInfo, out e); log("GetDeviceInfo: " + H(r) + ", " + (e == null ? 0 : e.Length) + " B");
                     var di = ParseDeviceInfo(e);
                     if (di != null)
                     {
