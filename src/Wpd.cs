@@ -87,7 +87,7 @@ namespace LicznikMigawki
             var c = Create<IPortableDevicePropVariantCollection>("08a99e2f-6d6d-4b80-af5a-baf2bcbe4cb9");
             // Each argument becomes a 32-bit unsigned PropVariant (vt 19) whose value sits in the
             // p field.
-            foreach (uint a in args) { var v = new PropVariant { vt = 19, p = (IntPtr)a }; c.Add(ref v); }
+            foreach (uint a in args) { var v = new PropVariant { vt = 19, p = (IntPtr)unchecked((int)a) }; c.Add(ref v); }
             p.SetIPortableDevicePropVariantCollectionValue(ref KPARAMS, c);
         }
 
@@ -129,7 +129,10 @@ namespace LicznikMigawki
                 // For example, total 600000 with opt 262144 reads 262144, then 262144, then 75712
                 // bytes.
                 uint want = (uint)Math.Min((ulong)opt, total - (ulong)l.Count);
-                var d = Send(CMD_READ_DATA, delegate(IPortableDeviceValues p) { p.SetStringValue(ref KCONTEXT, ctx); p.SetUnsignedIntegerValue(ref KTOREAD, want); p.SetBufferValue(ref KDATA, new byte[want], want); });
+                IPortableDeviceValues d;
+                // A failed data command still ends the transfer before its error is passed on.
+                try { d = Send(CMD_READ_DATA, delegate(IPortableDeviceValues p) { p.SetStringValue(ref KCONTEXT, ctx); p.SetUnsignedIntegerValue(ref KTOREAD, want); p.SetBufferValue(ref KDATA, new byte[want], want); }); }
+                catch { try { Send(CMD_END, delegate(IPortableDeviceValues p) { p.SetStringValue(ref KCONTEXT, ctx); }); } catch { } throw; }
                 uint got; d.GetUnsignedIntegerValue(ref KREAD, out got);
                 IntPtr b; uint n;
                 // A zero read count or an unreadable buffer ends the loop early, and the returned
