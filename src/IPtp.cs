@@ -3,8 +3,6 @@
  * no data phase, a received one or a sent one, and returns the response code.
  */
 using System;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace LicznikMigawki {
     internal interface IPtp : IDisposable {

@@ -4,12 +4,11 @@
  * gathers property-change events into a dictionary keyed by property code. When no counter
  * arrives, RunService falls back to service procedures. RunMon opens a memory monitor and reads
  * fixed addresses, and RunProcs asks for the total shot count and a text information block. Every
- * other result lands in public static fields, which Run resets once the device-info read returns,
- * so only one reading may run at a time.
+ * other result lands in public static fields, which Run resets before the device-info read, so
+ * only one reading may run at a time.
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -127,7 +126,7 @@ namespace LicznikMigawki
                     int q = o + 8;
                     // Reads a string as one count byte followed by that many UTF-16 units. It
                     // drops null characters and advances q.
-                    Func<string> s = delegate { int n = d[q]; var b = new System.Text.StringBuilder(); for (int i = 0; i < n; i++) { char c = (char)BitConverter.ToUInt16(d, q + 1 + 2 * i); if (c != 0) b.Append(c); } q += 1 + 2 * n; return b.ToString(); };
+                    Func<string> s = delegate { int n = d[q]; var b = new StringBuilder(); for (int i = 0; i < n; i++) { char c = (char)BitConverter.ToUInt16(d, q + 1 + 2 * i); if (c != 0) b.Append(c); } q += 1 + 2 * n; return b.ToString(); };
                     // Skips an array of a 32-bit count plus 16-bit entries. A count over 2000
                     // throws, which rejects a misaligned offset.
                     Action skip = delegate { uint n = BitConverter.ToUInt32(d, q); if (n > 2000) throw new Exception(); q += 4 + 2 * (int)n; };
