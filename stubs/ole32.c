@@ -1,6 +1,6 @@
 /* Stands in for ole32's CoCreateInstance with the Windows Portable Devices classes that Wpd.cs and
  * Reader.ListCameras create (manager, device, values, prop-variant collection), every vtable slot
- * in the order of WMP.cs (slots nobody calls give E_NOTIMPL), and the WPD driver's raw
+ * in the order of WpdInterop.cs (slots nobody calls give E_NOTIMPL), and the WPD driver's raw
  * MTP-extension commands (no data, read in chunks, write, end) carried to the camera's kam_ptp.
  * Objects are never freed: Release only counts. */
 #include <stdio.h>
@@ -87,7 +87,7 @@ static HR get_kol(Wart *w, const Klucz *k, Kol **c) {
     *c = e->p; (*c)->h.ref++;
     return 0;
 }
-/* slots as WMP.cs declares them, IUnknown's three first */
+/* slots as WpdInterop.cs declares them, IUnknown's three first */
 static void *vt_wart[3 + 40] = { [3 ... 42] = nie, [0] = qi, [1] = addref, [2] = release,
     [3 + 4] = set_str, [3 + 5] = get_str, [3 + 6] = set_u, [3 + 7] = get_u, [3 + 10] = set_ul, [3 + 11] = get_ul,
     [3 + 17] = get_err, [3 + 24] = set_guid, [3 + 26] = set_buf, [3 + 27] = get_buf, [3 + 30] = set_kol, [3 + 31] = get_kol };
