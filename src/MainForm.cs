@@ -31,9 +31,9 @@ class MainForm : Form {
 	Label facts = new Label();
 	Label saved = new Label();
 	TextBox logBox = new TextBox();
-	Button go = new Przycisk(true);
+	Przycisk go = new Przycisk(true);
 	Button copy = new Button();
-	Button fujiEs = new Przycisk(false);
+	Przycisk fujiEs = new Przycisk(false);
 	/// <summary>
 	/// Whole technical log of the current reading; it is cleared by Run, shown in logBox, copied by
 	/// the copy button, attached to problem reports and written to the log file by Save.
@@ -430,9 +430,9 @@ class MainForm : Form {
 		}
 		k1.SetBounds(x, y, w, a + 10); y = k1.Bottom + 12;
 		s2.SetBounds(z, 12, w - 2 * z, 30);
-		go.Width = ((Przycisk)go).Szerokosc(); go.Location = new Point(z, 50);
+		go.Width = go.Szerokosc(); go.Location = new Point(z, 50);
 		int rx2 = go.Right + 12;
-		if (fujiEs.Visible) { fujiEs.Width = ((Przycisk)fujiEs).Szerokosc(); fujiEs.Location = new Point(rx2, 50); rx2 = fujiEs.Right + 12; }
+		if (fujiEs.Visible) { fujiEs.Width = fujiEs.Szerokosc(); fujiEs.Location = new Point(rx2, 50); rx2 = fujiEs.Right + 12; }
 		hint2.Visible = !fujiEs.Visible;
 		// The hint takes the space right of the go button (or right of the Fujifilm button, when
 		// that one hides the hint), at least 80 pixels wide, and is centred on the button's
@@ -484,7 +484,7 @@ class MainForm : Form {
 		bool ok = result != string.Empty;
 		if (facts.Text != string.Empty) facts.ForeColor = Pal.Tekst;
 		// The go button becomes the highlighted main button again only after a failure.
-		go.Text = L("Odczytaj kolejny aparat", "Read another camera"); ((Przycisk)go).Glowny = !ok; go.Invalidate();
+		go.Text = L("Odczytaj kolejny aparat", "Read another camera"); go.Glowny = !ok; go.Invalidate();
 		zuzycie.Visible = pasek.Visible = false;
 		Zyw z = ok ? Zywotnosc.Znajdz(model) : null;
 		uint ile;
@@ -726,7 +726,7 @@ class MainForm : Form {
 				// prefix when m.Fa is set.
 				uint r = m.Switch901F
 					? wpd.Command(0x901F, new uint[] { 3 })
-					: wpd.Write(0x91FE, System.Text.Encoding.ASCII.GetBytes(m.Fa ? "FA_SetUSBToDCPMode\0" : "SetUSBToDCPMode\0"));
+					: wpd.Write(0x91FE, Encoding.ASCII.GetBytes(m.Fa ? "FA_SetUSBToDCPMode\0" : "SetUSBToDCPMode\0"));
 				Log((m.Switch901F ? "0x901F(3)" : (m.Fa ? "FA_SetUSBToDCPMode" : "SetUSBToDCPMode")) + ": 0x" + r.ToString("X4"));
 				// 0x2001 is the PTP OK response; for the string command anything else means the
 				// camera refused, and the reading stops with a message.
@@ -755,7 +755,7 @@ class MainForm : Form {
 			try {
 				uint r = m.Switch901F
 					? PtpWinUsb.Cmd(u, 0x901F, new uint[] { 3 }, null)
-					: PtpWinUsb.Cmd(u, 0x91FE, new uint[0], System.Text.Encoding.ASCII.GetBytes(m.Fa ? "FA_SetUSBToDCPMode\0" : "SetUSBToDCPMode\0"));
+					: PtpWinUsb.Cmd(u, 0x91FE, new uint[0], Encoding.ASCII.GetBytes(m.Fa ? "FA_SetUSBToDCPMode\0" : "SetUSBToDCPMode\0"));
 				Log("Przełączenie: 0x" + r.ToString("X4"));
 			} catch (Exception ex) { Log("Przełączenie: " + ex.Message + " (przy 350D i 400D to normalne)"); }
 		}
@@ -1056,7 +1056,7 @@ class MainForm : Form {
 				mechLayout = true;
 			} else if (data.Length >= 4) mech = ele = BitConverter.ToUInt32(data, 0);
 		}
-		string sn = e.TryGetValue(0xD1AF, out data) ? System.Text.Encoding.ASCII.GetString(data).Trim('\0', ' ') : string.Empty;
+		string sn = e.TryGetValue(0xD1AF, out data) ? Encoding.ASCII.GetString(data).Trim('\0', ' ') : string.Empty;
 		int neg;
 		// A serial that parses as a negative integer is shown as its unsigned 32-bit value, for
 		// example "-1" becomes 4294967295.
