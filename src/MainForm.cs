@@ -1043,10 +1043,10 @@ class MainForm : Form {
 
 		byte[] data;
 		// Property 0xD1AC, when it has at least 4 bytes, is the first choice for the count.
-		uint? legacy = e.TryGetValue(0xD1AC, out data) && data.Length >= 4 ? (uint?)BitConverter.ToUInt32(data, 0) : null;
+		uint? legacy = e.TryGetValue(Reader.ShutterCounter, out data) && data.Length >= 4 ? (uint?)BitConverter.ToUInt32(data, 0) : null;
 		uint? ele = null, mech = null;
 		bool mechLayout = false;
-		if (e.TryGetValue(0xD167, out data)) {
+		if (e.TryGetValue(Reader.ShutterReleaseCounter, out data)) {
 			// A block of at least 16 bytes whose first 32-bit value equals its own length holds
 			// two counts at offsets 8 and 12, stored as ele and mech; otherwise the first 4 bytes
 			// serve as a single count for both.
@@ -1056,7 +1056,7 @@ class MainForm : Form {
 				mechLayout = true;
 			} else if (data.Length >= 4) mech = ele = BitConverter.ToUInt32(data, 0);
 		}
-		string sn = e.TryGetValue(0xD1AF, out data) ? Encoding.ASCII.GetString(data).Trim('\0', ' ') : string.Empty;
+		string sn = e.TryGetValue(Reader.SerialNumber, out data) ? Encoding.ASCII.GetString(data).Trim('\0', ' ') : string.Empty;
 		int neg;
 		// A serial that parses as a negative integer is shown as its unsigned 32-bit value, for
 		// example "-1" becomes 4294967295.
