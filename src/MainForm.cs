@@ -232,11 +232,11 @@ class MainForm : Form {
 	/// Opens the problem-report dialog with the current reading data.
 	/// </summary>
 	void Zglos() {
-		string model_ = L("PL stare", "EN legacy");
+		string wariant = L("PL stare", "EN legacy");
 		// Passed as a function so the dialog builds the text from the fields and log at the moment
 		// it needs them, not when the dialog opens.
 		Func<string> dane = () => "Aparat: " + model + "\r\nNumer seryjny: " + serial + "\r\nLicznik: " + result + "\r\nUwagi: " + remark + "\r\nKomunikat: " + ostatnia + "\r\n\r\n" + (logText.Length > 0 ? logText.ToString() : "(nie było jeszcze odczytu)");
-		using (OknoZgloszenia z = new OknoZgloszenia(dane, model_)) z.ShowDialog(this);
+		using (OknoZgloszenia z = new OknoZgloszenia(dane, wariant)) z.ShowDialog(this);
 	}
 
 	/// <summary>
